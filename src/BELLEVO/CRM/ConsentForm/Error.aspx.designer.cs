@@ -1,0 +1,7 @@
+namespace BELLEVO.CRM.ConsentForm
+{
+    public partial class Error
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
