@@ -1,0 +1,8 @@
+namespace BELLEVO.CRM.ConsentForm.Enum
+{
+    public enum Status
+    {
+        Active,
+        Inactive
+    }
+}

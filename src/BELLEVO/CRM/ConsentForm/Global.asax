@@ -1,0 +1,1 @@
+<%@ Application Inherits="BELLEVO.CRM.ConsentForm.Global" Language="C#" %>
