@@ -80,6 +80,7 @@ namespace ConsentForm.Tests
     /// </summary>
     public class Browser
     {
+        const string VenuePrefix = "6f1c2a10-0000-4000-8000-00000000000";
         CookieContainer cookies = new CookieContainer();
         public string Url { get; private set; }
         public string Html { get; private set; }
@@ -139,12 +140,12 @@ namespace ConsentForm.Tests
 
         public static string Switch(string name)
         {
-            return Regex.Replace(name, "^chkb_6f1c2a10-0000-4000-8000-00000000000", "");
+            return Regex.Replace(name, "^chkb_" + VenuePrefix, "");
         }
 
         public static string Venue(int number)
         {
-            return "6f1c2a10-0000-4000-8000-00000000000" + number;
+            return VenuePrefix + number;
         }
     }
 }
