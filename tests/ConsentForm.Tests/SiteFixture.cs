@@ -19,6 +19,7 @@ namespace ConsentForm.Tests
     {
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public static readonly string LogFile = Path.Combine(Root, "src/BELLEVO/CRM/ConsentForm/logs/ConsentForm.log");
+        const string GuestApi = "http://127.0.0.1:5081";
         public readonly string BaseUrl;
         readonly Process process;
 
@@ -60,6 +61,20 @@ namespace ConsentForm.Tests
         public static long LogLength()
         {
             return File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        }
+
+        /// <summary>
+        /// The guest's preferences as the guest API's stand-in holds them, as JSON.
+        /// </summary>
+        public static string StoredPreferences(string guestId)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                string token = client.UploadString(GuestApi + "/v3.0/login?tenantid=consent-tenant", "{\"clientId\":\"consent-form\",\"clientSecret\":\"consent-form-secret\"}").Trim('"');
+                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
+                return client.DownloadString(GuestApi + "/v3.0/guests/" + guestId + "/readguestcommunicationprefv2");
+            }
         }
 
         /// <summary>

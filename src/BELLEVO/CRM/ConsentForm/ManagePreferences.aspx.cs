@@ -171,8 +171,8 @@ namespace BELLEVO.CRM.ConsentForm
                 if (guestProfile != null && guestProfile.preferred_language != null)
                 {
                     li.Selected = lang.Key == guestProfile.preferred_language;
-                    selLanguage.Items.Add(li);
                 }
+                selLanguage.Items.Add(li);
             }
 
             selLanguage.Attributes.Add("disabled", "disabled");
@@ -295,6 +295,7 @@ namespace BELLEVO.CRM.ConsentForm
                     divColumn = new HtmlGenericControl("div");
                     divColumn.Attributes.Add("class", "park_logo col-md-2");
                     abbr = propertiesList.Find(p => p.PropertyName.RecordId.ToString() == prop.PropertyName.RecordId.ToString()).Abbreviation;
+                    strImgSource = ConfigurationManager.AppSettings["noimage"];
 
                     if (!string.IsNullOrEmpty(abbr))
                     {
@@ -437,6 +438,7 @@ namespace BELLEVO.CRM.ConsentForm
                     chksDisplay.Attributes.Add("onclick", "showHidePark(this.id, this.checked);");
 
                     abbr = propertiesList.Find(p => p.PropertyName.RecordId.ToString() == property.PropertyName.RecordId.ToString()).Abbreviation;
+                    strImgSource = ConfigurationManager.AppSettings["noimage"];
 
                     if (!string.IsNullOrEmpty(abbr))
                     {
@@ -549,6 +551,10 @@ namespace BELLEVO.CRM.ConsentForm
                 CrmEntityManager crmMgr = new Helper.CrmEntityManager();
                 DataContract.Contact contact = (DataContract.Contact)Session["Contact"];
                 DataContract.GuestProfile guestProfile = (DataContract.GuestProfile)Session["GuestProfile"];
+                if (contact == null)
+                {
+                    throw new Exception("Session expired");
+                }
 
                 if (this.Request.Form["hdnUnsubscribeAll"] != null && this.Request.Form["hdnUnsubscribeAll"] == "1")
                 { // Customers decided to unsubscribe all options

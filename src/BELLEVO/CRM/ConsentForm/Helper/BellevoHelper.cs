@@ -32,18 +32,18 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     request.ContentType = "application/json";
                     request.Method = "POST";
                     string json = JsonConvert.SerializeObject(signInRequest);
-                    // The JSON is encoded as ASCII, so any non-ASCII character in the payload is
-                    // replaced by '?' before it is sent.
-                    Byte[] byteArray = new ASCIIEncoding().GetBytes(json);
+                    Byte[] byteArray = new UTF8Encoding().GetBytes(json);
                     Stream sendStream = request.GetRequestStream();
                     sendStream.Write(byteArray, 0, byteArray.Length);
                     sendStream.Close();
-                    var response = request.GetResponse();
-                    Stream sendResponse = response.GetResponseStream();
-                    // The response body is read as a JSON string literal, so the token arrives
-                    // quoted and escaped and is unwrapped here. A bare unquoted token in the body
-                    // would fail to deserialize.
-                    return JsonConvert.DeserializeObject<string>(new StreamReader(sendResponse).ReadToEnd());
+                    using (var response = request.GetResponse())
+                    {
+                        Stream sendResponse = response.GetResponseStream();
+                        // The response body is read as a JSON string literal, so the token arrives
+                        // quoted and escaped and is unwrapped here. A bare unquoted token in the body
+                        // would fail to deserialize.
+                        return JsonConvert.DeserializeObject<string>(new StreamReader(sendResponse).ReadToEnd());
+                    }
                 }
             }
             catch (WebException webException)
@@ -88,27 +88,29 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     // side.
                     string json = JsonConvert.SerializeObject(listCP, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                     tracingService.Trace("Create/Update Communication Pre: {0}", json);
-                    Byte[] byteArray = new ASCIIEncoding().GetBytes(json);
+                    Byte[] byteArray = new UTF8Encoding().GetBytes(json);
                     Stream sendStream = request.GetRequestStream();
                     sendStream.Write(byteArray, 0, byteArray.Length);
                     sendStream.Close();
-                    var response = (HttpWebResponse)request.GetResponse();
-                    Stream sendResponse = response.GetResponseStream();
-                    var status = string.Empty;
+                    using (var response = (HttpWebResponse)request.GetResponse())
+                    {
+                        Stream sendResponse = response.GetResponseStream();
+                        var status = string.Empty;
 
-                    // Both 200 and 201 count as success, because the same POST either creates or
-                    // updates a preference.
-                    if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
-                    {
-                        return true;
+                        // Both 200 and 201 count as success, because the same POST either creates or
+                        // updates a preference.
+                        if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        {
+                            return true;
+                        }
+                        else
+                        {
+                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
+                        // A non-success status that does not raise a WebException ends here and
+                        // reports false. The error body is read but not passed on.
+                        return false;
                     }
-                    else
-                    {
-                        var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
-                    }
-                    // A non-success status that does not raise a WebException ends here and
-                    // reports false. The error body is read but not passed on.
-                    return false;
                 }
             }
             catch (WebException webException)
@@ -139,20 +141,22 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "GET";
-                    var response = (HttpWebResponse)request.GetResponse();
-                    Stream sendResponse = response.GetResponseStream();
-                    var status = string.Empty;
-
-                    if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                        Stream sendResponse = response.GetResponseStream();
+                        var status = string.Empty;
+
+                        if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        {
+                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                            return apiResponseUpdate;
+                        }
+                        else
+                        {
+                            var msg = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
                         return apiResponseUpdate;
                     }
-                    else
-                    {
-                        var msg = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
-                    }
-                    return apiResponseUpdate;
                 }
             }
             catch (WebException webException)
@@ -188,7 +192,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                         channelValue = updateRequest.channelValue,
                         contentType = updateRequest.contentType,
                         explicit_opt_in_out = updateRequest.explicit_opt_in_out,
-                        implicit_opt_in_out = updateRequest.explicit_opt_in_out,
+                        implicit_opt_in_out = updateRequest.implicit_opt_in_out,
                         leisureFacility = updateRequest.leisureFacility,
                         language = updateRequest.language
                     };
@@ -202,24 +206,26 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "PUT";
                     string json = JsonConvert.SerializeObject(listCP, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                    Byte[] byteArray = new ASCIIEncoding().GetBytes(json);
+                    Byte[] byteArray = new UTF8Encoding().GetBytes(json);
                     Stream sendStream = request.GetRequestStream();
                     sendStream.Write(byteArray, 0, byteArray.Length);
                     sendStream.Close();
-                    var response = (HttpWebResponse)request.GetResponse();
-                    Stream sendResponse = response.GetResponseStream();
-                    var status = string.Empty;
-
-                    if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                        Stream sendResponse = response.GetResponseStream();
+                        var status = string.Empty;
+
+                        if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        {
+                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                            return apiResponseUpdate;
+                        }
+                        else
+                        {
+                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
                         return apiResponseUpdate;
                     }
-                    else
-                    {
-                        var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
-                    }
-                    return apiResponseUpdate;
                 }
             }
             catch (WebException webException)
@@ -246,25 +252,27 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "POST";
                     string json = JsonConvert.SerializeObject(createRequest, Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                    Byte[] byteArray = new ASCIIEncoding().GetBytes(json);
+                    Byte[] byteArray = new UTF8Encoding().GetBytes(json);
                     Stream sendStream = request.GetRequestStream();
                     sendStream.Write(byteArray, 0, byteArray.Length); //Write JSON byte[] into a Stream
                     sendStream.Close();
-                    var response = (HttpWebResponse)request.GetResponse(); //Make the Request
-                    Stream sendResponse = response.GetResponseStream();
-                    var status = string.Empty;
-
-
-                    if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                    using (var response = (HttpWebResponse)request.GetResponse()) //Make the Request
                     {
-                        apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                        Stream sendResponse = response.GetResponseStream();
+                        var status = string.Empty;
+
+
+                        if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        {
+                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
+                            return apiResponseUpdate;
+                        }
+                        else
+                        {
+                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
                         return apiResponseUpdate;
                     }
-                    else
-                    {
-                        var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
-                    }
-                    return apiResponseUpdate;
                 }
             }
             catch (WebException webException)
@@ -290,20 +298,22 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "GET";
-                    var responses = (HttpWebResponse)request.GetResponse();
-                    Stream sendResponse = responses.GetResponseStream();
-                    var status = string.Empty;
-
-                    if (responses.StatusCode == HttpStatusCode.Created || responses.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                    using (var responses = (HttpWebResponse)request.GetResponse())
                     {
-                        response = JsonConvert.DeserializeObject<GuestProfile>(new StreamReader(sendResponse).ReadToEnd());
+                        Stream sendResponse = responses.GetResponseStream();
+                        var status = string.Empty;
+
+                        if (responses.StatusCode == HttpStatusCode.Created || responses.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        {
+                            response = JsonConvert.DeserializeObject<GuestProfile>(new StreamReader(sendResponse).ReadToEnd());
+                            return response;
+                        }
+                        else
+                        {
+                            var resposne = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
                         return response;
                     }
-                    else
-                    {
-                        var resposne = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
-                    }
-                    return response;
                 }
             }
             catch (WebException webException)
@@ -349,22 +359,24 @@ namespace BELLEVO.CRM.ConsentForm.Helper
 
                     tracingService.Trace("Update guest request {0}", json);
 
-                    Byte[] byteArray = new ASCIIEncoding().GetBytes(json);
+                    Byte[] byteArray = new UTF8Encoding().GetBytes(json);
                     Stream sendStream = request.GetRequestStream();
                     sendStream.Write(byteArray, 0, byteArray.Length);
                     sendStream.Close();
-                    var response = (HttpWebResponse)request.GetResponse();
-                    Stream sendResponse = response.GetResponseStream();
-                    tracingService.Trace("Response {0}",response.StatusCode);
-
-                    var status = string.Empty;
-                    // The error body is only deserialized for non-success codes that did not
-                    // throw; its content does not reach the return value.
-                    if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.Created)
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        Stream sendResponse = response.GetResponseStream();
+                        tracingService.Trace("Response {0}",response.StatusCode);
+
+                        var status = string.Empty;
+                        // The error body is only deserialized for non-success codes that did not
+                        // throw; its content does not reach the return value.
+                        if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.Created)
+                        {
+                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                        }
+                        return status;
                     }
-                    return status;
                 }
             }
             catch (WebException webException)
@@ -628,7 +640,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             }
             if (entity.Contains(Constants.Twitter))
             {
-                guestinput.title = entity.GetAttributeValue<string>(Constants.Twitter);
+                guestinput.twitter = entity.GetAttributeValue<string>(Constants.Twitter);
             }
             if (entity.Contains(Constants.yasId))
             {

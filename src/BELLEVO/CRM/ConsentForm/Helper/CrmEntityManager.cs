@@ -133,7 +133,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                             aCommPref.ChannelType = (channelByKey != null) ? channelByKey.Value.Value : 0;
                             aCommPref.ChannelTypeName = item.channelType;
                             aCommPref.ImplicitOptInOptOut = (item.implicit_opt_in_out == "Y") || (item.implicit_opt_in_out == "Y") ? true : false;
-                            aCommPref.ExplicitOptInOptOutDoubleOptIn = (item.explicit_opt_in_out == "Y") || (item.implicit_opt_in_out == "Y") ? true : false;
+                            aCommPref.ExplicitOptInOptOutDoubleOptIn = (item.explicit_opt_in_out == "Y") || (item.explicit_opt_in_out == "Y") ? true : false;
 
                             // Null strings from the API become empty strings, so later code can
                             // use these fields without null checks.
@@ -1493,7 +1493,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             
             Entity note = new Entity("annotation");
             note["subject"] = "TreasureOnYas2018";
-            note["mimetype"] = ".png";
+            note["mimetype"] = "image/png";
             // The extension is always appended, for example "receipt1" becomes "receipt1.png", so
             // pass imageName without one.
             note["filename"] = imageName + ".png";
