@@ -50,6 +50,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             {
                 // On any WebException the caller gets an empty string rather than an exception, so
                 // callers must test for an empty token before using it in a Bearer header.
+                webException.Response?.Close();
                 return string.Empty;
             }
         }
@@ -116,6 +117,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             catch (WebException webException)
             {
                 tracingService.Trace(webException.Message);
+                webException.Response?.Close();
 
                 // Rethrowing with "throw webException" resets the stack trace to this line. The
                 // message has already been traced above.
@@ -166,8 +168,10 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                 HttpWebResponse httpWebResponse = (HttpWebResponse)webException.Response;
                 if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.NotFound)
                 {
+                    httpWebResponse.Close();
                     throw new Exception("Invalid guest profile Id");
                 }
+                httpWebResponse?.Close();
                 throw webException;
             }
         }
@@ -230,6 +234,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             }
             catch (WebException webException)
             {
+                webException.Response?.Close();
                 return null;
             }
         }
@@ -277,6 +282,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             }
             catch (WebException webException)
             {
+                webException.Response?.Close();
                 throw webException;
             }
         }
@@ -318,6 +324,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             }
             catch (WebException webException)
             {
+                webException.Response?.Close();
                 throw webException;
             }
         }
@@ -382,6 +389,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             catch (WebException webException)
             {
                 tracingService.Trace(webException.Message);
+                webException.Response?.Close();
                 throw webException;
             }
         }
