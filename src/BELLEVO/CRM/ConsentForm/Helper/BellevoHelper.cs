@@ -27,7 +27,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     // The sign-in URL is plain concatenation of base address, path, tenant segment
                     // and tenant id. Any slashes must already be present in the configuration
                     // values.
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(configuration.baseAddress + configuration.url + Constants.dynamicTenant + configuration.tenantId)));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(configuration.baseAddress + configuration.url + Constants.dynamicTenant + configuration.tenantId));
                     request.Accept = "application/json";
                     request.ContentType = "application/json";
                     request.Method = "POST";
@@ -38,11 +38,11 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     sendStream.Close();
                     using (var response = request.GetResponse())
                     {
-                        Stream sendResponse = response.GetResponseStream();
+                        Stream responseStream = response.GetResponseStream();
                         // The response body is read as a JSON string literal, so the token arrives
                         // quoted and escaped and is unwrapped here. A bare unquoted token in the body
                         // would fail to deserialize.
-                        return JsonConvert.DeserializeObject<string>(new StreamReader(sendResponse).ReadToEnd());
+                        return JsonConvert.DeserializeObject<string>(new StreamReader(responseStream).ReadToEnd());
                     }
                 }
             }
@@ -76,7 +76,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
 
                     // Base address and formatted path are trimmed here because configuration
                     // values may carry stray whitespace, which would make the Uri invalid.
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress.Trim() + value.Trim())));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress.Trim() + value.Trim()));
                     tracingService.Trace("guestConfig.baseAddress + guestConfig.url:" + guestComPreConfig.baseAddress + guestComPreConfig.url);
                     tracingService.Trace("URL with parameters : " + guestComPreConfig.baseAddress + value);
                     request.Accept = "application/json";
@@ -95,8 +95,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     sendStream.Close();
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Stream sendResponse = response.GetResponseStream();
-                        var status = string.Empty;
+                        Stream responseStream = response.GetResponseStream();
 
                         // Both 200 and 201 count as success, because the same POST either creates or
                         // updates a preference.
@@ -106,7 +105,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                         }
                         else
                         {
-                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
                         // A non-success status that does not raise a WebException ends here and
                         // reports false. The error body is read but not passed on.
@@ -130,34 +129,30 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal static CommunicationPreferenceAPIVO GetCommunicationPreferences(string _mdmId, Configuration guestComPreConfig, string token)
         {
-            var apiResponseUpdate = (CommunicationPreferenceAPIVO)null;
             try
             {
                 using (WebClient client = new WebClient())
                 {
                     string guestComPref = string.Format("/v3.0/guests/{0}/readguestcommunicationprefv2", _mdmId);
                     
-                    string url = string.Concat(guestComPreConfig.baseAddress, guestComPref.Trim());
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim())));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim()));
                     request.Accept = "application/json";
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "GET";
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Stream sendResponse = response.GetResponseStream();
-                        var status = string.Empty;
+                        Stream responseStream = response.GetResponseStream();
 
                         if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
                         {
-                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
-                            return apiResponseUpdate;
+                            return JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(responseStream).ReadToEnd());
                         }
                         else
                         {
-                            var msg = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
-                        return apiResponseUpdate;
+                        return null;
                     }
                 }
             }
@@ -182,7 +177,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal static CommunicationPreferenceAPIVO UpdateCommunicationPreferencesBELLEVO(string _mdmId, string emailAddress, CommunicationPreferencesVO updateRequest, Configuration guestComPreConfig, string token)
         {
-            var apiResponseUpdate = (CommunicationPreferenceAPIVO)null;
             try
             {
                 using (WebClient client = new WebClient())
@@ -203,8 +197,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     // The email address is placed in the path unencoded. Characters such as '+' or
                     // '/' in an address change the resulting URL.
                     string guestComPref = string.Format("/v3.0/guests/{0}/updatecommunicationprefcrm/{1}", emailAddress, updateRequest.comPrefId);
-                    string url = string.Concat(guestComPreConfig.baseAddress, guestComPref.Trim());
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim())));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim()));
                     request.Accept = "application/json";
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
@@ -216,19 +209,17 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     sendStream.Close();
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Stream sendResponse = response.GetResponseStream();
-                        var status = string.Empty;
+                        Stream responseStream = response.GetResponseStream();
 
                         if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
                         {
-                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
-                            return apiResponseUpdate;
+                            return JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(responseStream).ReadToEnd());
                         }
                         else
                         {
-                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
-                        return apiResponseUpdate;
+                        return null;
                     }
                 }
             }
@@ -244,14 +235,12 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal static CommunicationPreferenceAPIVO CreateCommunicationPreferencesBELLEVO(string _mdmId, string emailAddress, CommunicationPreferenceApi createRequest, Configuration guestComPreConfig, string token)
         {
-            var apiResponseUpdate = (CommunicationPreferenceAPIVO)null;
             try
             {
                 using (WebClient client = new WebClient())
                 {
                     string guestComPref = string.Format("/v3.0/guests/{0}/communicationprefs", emailAddress);
-                    string url = string.Concat(guestComPreConfig.baseAddress, guestComPref.Trim());
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim())));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim()));
                     request.Accept = "application/json";
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
@@ -263,20 +252,18 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     sendStream.Close();
                     using (var response = (HttpWebResponse)request.GetResponse()) //Make the Request
                     {
-                        Stream sendResponse = response.GetResponseStream();
-                        var status = string.Empty;
+                        Stream responseStream = response.GetResponseStream();
 
 
                         if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
                         {
-                            apiResponseUpdate = JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(sendResponse).ReadToEnd());
-                            return apiResponseUpdate;
+                            return JsonConvert.DeserializeObject<CommunicationPreferenceAPIVO>(new StreamReader(responseStream).ReadToEnd());
                         }
                         else
                         {
-                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
-                        return apiResponseUpdate;
+                        return null;
                     }
                 }
             }
@@ -292,33 +279,29 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal static GuestProfile GetGuestProfile(string _mdmId, Configuration guestComPreConfig, string token)
         {
-            GuestProfile response = null;
             try
             {
                 using (WebClient client = new WebClient())
                 {
                     string guestComPref = string.Format("/v3.0/guests/{0}/readguestprofiledata", _mdmId);
-                    string url = string.Concat(guestComPreConfig.baseAddress, guestComPref.Trim());
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim())));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestComPreConfig.baseAddress + guestComPref.Trim()));
                     request.Accept = "application/json";
                     request.ContentType = "application/json";
                     request.Headers.Add(Constants.Authorization, "Bearer " + token);
                     request.Method = "GET";
-                    using (var responses = (HttpWebResponse)request.GetResponse())
+                    using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Stream sendResponse = responses.GetResponseStream();
-                        var status = string.Empty;
+                        Stream responseStream = response.GetResponseStream();
 
-                        if (responses.StatusCode == HttpStatusCode.Created || responses.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
+                        if (response.StatusCode == HttpStatusCode.Created || response.StatusCode == HttpStatusCode.OK) // Validates HTTP Code 200 OK
                         {
-                            response = JsonConvert.DeserializeObject<GuestProfile>(new StreamReader(sendResponse).ReadToEnd());
-                            return response;
+                            return JsonConvert.DeserializeObject<GuestProfile>(new StreamReader(responseStream).ReadToEnd());
                         }
                         else
                         {
-                            var resposne = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
-                        return response;
+                        return null;
                     }
                 }
             }
@@ -352,7 +335,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     query = query.Replace("sourceId=", "sourceId=18");
 
                     tracingService.Trace("FINAL URL:" + query);
-                    HttpWebRequest request = ((HttpWebRequest)WebRequest.Create(new Uri(guestConfig.baseAddress + query)));
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(guestConfig.baseAddress + query));
                     tracingService.Trace("URL with parameters : " + guestConfig.baseAddress + query);
 
                     request.Accept = "application/json";
@@ -372,17 +355,16 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     sendStream.Close();
                     using (var response = (HttpWebResponse)request.GetResponse())
                     {
-                        Stream sendResponse = response.GetResponseStream();
+                        Stream responseStream = response.GetResponseStream();
                         tracingService.Trace("Response {0}",response.StatusCode);
 
-                        var status = string.Empty;
                         // The error body is only deserialized for non-success codes that did not
                         // throw; its content does not reach the return value.
                         if (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.Created)
                         {
-                            var strCpResponse = JsonConvert.DeserializeObject<Error>(new StreamReader(sendResponse).ReadToEnd());
+                            JsonConvert.DeserializeObject<Error>(new StreamReader(responseStream).ReadToEnd());
                         }
-                        return status;
+                        return string.Empty;
                     }
                 }
             }
