@@ -390,7 +390,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             filter.Conditions.Add(new ConditionExpression("yc_name", ConditionOperator.Equal, keyName));
             filter.Conditions.Add(new ConditionExpression("statecode", ConditionOperator.Equal, 0));
             Query.ColumnSet = new ColumnSet(true);
-            Query.Criteria = new FilterExpression();
             Query.Criteria = filter;
             // Indexing [0] assumes at least one active record exists. An empty result throws
             // ArgumentOutOfRangeException. With duplicates, whichever record the query returns
@@ -413,8 +412,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         {
             var guestList = new List<GuestInput>();
             var guestinput = new GuestInput();
-            string date = string.Empty;
-            DateTime createdOn;
             if (entity.Contains(Constants.Address))
             {
                 guestinput.address = entity.GetAttributeValue<string>(Constants.Address);
@@ -428,9 +425,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                 // Dates are sent as "yyyy-MM-dd" with no time or zone. Whatever date the stored
                 // DateTime holds in its own kind is kept, so a UTC midnight value shows the UTC
                 // date.
-                createdOn = entity.GetAttributeValue<DateTime>(Constants.Anniversary);
-                date = createdOn.ToString("yyyy-MM-dd");
-                guestinput.anniversary = date;
+                guestinput.anniversary = entity.GetAttributeValue<DateTime>(Constants.Anniversary).ToString("yyyy-MM-dd");
             }
             if (entity.Contains(Constants.Avatar))
             {
@@ -471,13 +466,11 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             }
             if (entity.Contains(Constants.dob))
             {
-                createdOn = entity.GetAttributeValue<DateTime>(Constants.dob);
-                date = createdOn.ToString("yyyy-MM-dd");
-                guestinput.dob = date;
+                guestinput.dob = entity.GetAttributeValue<DateTime>(Constants.dob).ToString("yyyy-MM-dd");
             }
             if (entity.Contains(Constants.Email))
             {
-                guestinput.email = Convert.ToString(entity.GetAttributeValue<string>(Constants.Email));
+                guestinput.email = entity.GetAttributeValue<string>(Constants.Email);
             }
             if (entity.Contains(Constants.FacebookApp))
             {
@@ -555,10 +548,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             if (entity.Contains(Constants.MaritalStatus))
             {
                 guestinput.maritalStatus = entity.FormattedValues[Constants.MaritalStatus];
-            }
-            if (entity.Contains(Constants.MarketingContact))
-            {
-                guestinput.marketingContact = BooleanConversion(entity[Constants.MarketingContact]);
             }
             if (entity.Contains(Constants.MarketingContact))
             {
@@ -654,7 +643,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                 communicationPreferencesIO = new List<CommunicationPreferencesIO>()
             };
             var communicationPreferencesIO = new CommunicationPreferencesIO();
-            string channelType = string.Empty;
             if (entity.Contains(Constants.ChannelName))
             {
                 communicationPreferencesIO.channelName = entity.GetAttributeValue<string>(Constants.ChannelName);
@@ -736,7 +724,6 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             // Status is compared against the enum member's name as text, for example "Active", not
             // its numeric value.
             filter.Conditions.Add(new ConditionExpression(Constants.Status, ConditionOperator.Equal, Enum.Status.Active.ToString()));
-            Query.Criteria = new FilterExpression();
             Query.Criteria = filter;
             var resultCollection = crmService.RetrieveMultiple(Query);
             return GenerateConnectionsOutput(resultCollection);            
