@@ -125,15 +125,15 @@ namespace BELLEVO.CRM.ConsentForm.Helper
 
                         if (prop != null)
                         {
-                            aCommPref.PropertyId = (prop == null) ? new Guid() : prop.PropertyName.RecordId;
-                            aCommPref.PropertyName = (prop != null) ? prop.PropertyName.RecordName : string.Empty;
+                            aCommPref.PropertyId = prop.PropertyName.RecordId;
+                            aCommPref.PropertyName = prop.PropertyName.RecordName;
 
                             // A channel label missing from commChannelList becomes channel type 0,
                             // but its text is still kept in ChannelTypeName.
                             aCommPref.ChannelType = (channelByKey != null) ? channelByKey.Value.Value : 0;
                             aCommPref.ChannelTypeName = item.channelType;
-                            aCommPref.ImplicitOptInOptOut = (item.implicit_opt_in_out == "Y") || (item.implicit_opt_in_out == "Y") ? true : false;
-                            aCommPref.ExplicitOptInOptOutDoubleOptIn = (item.explicit_opt_in_out == "Y") || (item.explicit_opt_in_out == "Y") ? true : false;
+                            aCommPref.ImplicitOptInOptOut = item.implicit_opt_in_out == "Y";
+                            aCommPref.ExplicitOptInOptOutDoubleOptIn = item.explicit_opt_in_out == "Y";
 
                             // Null strings from the API become empty strings, so later code can
                             // use these fields without null checks.
@@ -189,7 +189,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         internal CommunicationPreferenceAPIVO UpdateCommunicationPreferences(DataTable dtSelections, List<CommunicationPreference> commPrefListOriginal, List<Property> propertiesList, string language, List<KeyValuePair<string, int?>> commChannelList)
         {
 
-            bool IsDirty = false;
+            bool IsSelected = false;
             CommunicationPreferenceAPIVO aCommPrefList = new CommunicationPreferenceAPIVO();
             
             aCommPrefList.communicationPreferencesVO = new List<CommunicationPreferencesVO>();
@@ -204,12 +204,12 @@ namespace BELLEVO.CRM.ConsentForm.Helper
 
                 // Reset for every preference, so a preference with no matching row is treated as
                 // not selected.
-                IsDirty = false;
+                IsSelected = false;
                 if (rowFound != null)
                 {
                     // SelectedYesNo must hold a bool. Any other type makes this cast throw, and
                     // this method has no catch.
-                    IsDirty = (bool)rowFound["SelectedYesNo"];
+                    IsSelected = (bool)rowFound["SelectedYesNo"];
 
                     // Removing the row is what marks it as handled. Without it, an existing
                     // preference would be created a second time as new.
@@ -218,9 +218,9 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                 }
 
                 // Worked case: stored explicit = true and the box is unticked or absent, so
-                // IsDirty = false and an entry with explicit "N" is sent. Stored false and still
+                // IsSelected = false and an entry with explicit "N" is sent. Stored false and still
                 // unticked sends nothing.
-                if (commPref.ExplicitOptInOptOutDoubleOptIn != IsDirty)
+                if (commPref.ExplicitOptInOptOutDoubleOptIn != IsSelected)
                 {
                     CommunicationPreferencesVO aCommPref = new CommunicationPreferencesVO();
                     var prop = propertiesList.Where(i => i.PropertyName.RecordName == commPref.PropertyName).FirstOrDefault();
@@ -234,12 +234,12 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     if (prop != null)
                     {
                         aCommPref.comPrefId = commPref.CommunicationPreferenceId.ToString();
-                        aCommPref.leisureFacility = (prop != null) ? prop.PropertyName.RecordName : string.Empty;
+                        aCommPref.leisureFacility = prop.PropertyName.RecordName;
                         // When the numeric channel has no label in the list, the name captured
                         // when the preference was loaded from the API is used instead.
                         aCommPref.channelType = (channelByKey != null) ? channelByKey.Key : commPref.ChannelTypeName;
                         aCommPref.implicit_opt_in_out = (commPref.ImplicitOptInOptOut) ? "Y" : "N";
-                        aCommPref.explicit_opt_in_out = (IsDirty) ? "Y" : "N";
+                        aCommPref.explicit_opt_in_out = (IsSelected) ? "Y" : "N";
                         aCommPref.channelName = commPref.ChannelName;
                         aCommPref.channelValue = commPref.ChannelValue;
                         aCommPref.contentType = commPref.ContentType;
@@ -267,13 +267,13 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal  CommunicationPreferenceApi CreateCommunicationPreferences(DataTable notAlreadyExisting, List<CommunicationPreference> commPrefListOriginal, Contact contact, List<Property> propertiesList, string language, List<KeyValuePair<string, int?>> commChannelList)
         {
-            CommunicationPreferenceApi aCommPrefWIM = new CommunicationPreferenceApi();
+            CommunicationPreferenceApi aCommPrefApi = new CommunicationPreferenceApi();
 
-            aCommPrefWIM.communicationPreferencesIO = new List<CommunicationPreferencesIO>();
+            aCommPrefApi.communicationPreferencesIO = new List<CommunicationPreferencesIO>();
             
             foreach (DataRow dr in notAlreadyExisting.Rows)
             {
-                CommunicationPreferencesIO aComPerfApi = new CommunicationPreferencesIO();
+                CommunicationPreferencesIO aCommPrefIO = new CommunicationPreferencesIO();
                 // PropertyId must be Guid text, or this throws. There is no catch here, so one bad
                 // row aborts the whole build.
                 var prop = propertiesList.Where(i => i.PropertyName.RecordId == (new Guid(Convert.ToString(dr["PropertyId"])))).FirstOrDefault();
@@ -286,21 +286,21 @@ namespace BELLEVO.CRM.ConsentForm.Helper
 
                 if (prop != null)
                 {
-                    aComPerfApi.leisureFacility = (prop != null) ? prop.PropertyName.RecordName : string.Empty;
+                    aCommPrefIO.leisureFacility = prop.PropertyName.RecordName;
                     // An unknown channel number is sent with a null channelType.
-                    aComPerfApi.channelType = (channelByKey != null) ? channelByKey.Key : null;
-                    aComPerfApi.implicit_opt_in_out = ((bool)dr["SelectedYesNo"]) ? "Y" : "N";
-                    aComPerfApi.explicit_opt_in_out = ((bool)dr["SelectedYesNo"]) ? "Y" : "N";
-                    aComPerfApi.channelName = "Manage Subscription";
-                    aComPerfApi.contentType = "Marketing Offers";
-                    aComPerfApi.language = language;
-                    aCommPrefWIM.communicationPreferencesIO.Add(aComPerfApi);
+                    aCommPrefIO.channelType = (channelByKey != null) ? channelByKey.Key : null;
+                    aCommPrefIO.implicit_opt_in_out = ((bool)dr["SelectedYesNo"]) ? "Y" : "N";
+                    aCommPrefIO.explicit_opt_in_out = ((bool)dr["SelectedYesNo"]) ? "Y" : "N";
+                    aCommPrefIO.channelName = "Manage Subscription";
+                    aCommPrefIO.contentType = "Marketing Offers";
+                    aCommPrefIO.language = language;
+                    aCommPrefApi.communicationPreferencesIO.Add(aCommPrefIO);
                 }
 
             }
 
 
-            return aCommPrefWIM;
+            return aCommPrefApi;
         }
 
         /// <summary>
@@ -1169,13 +1169,13 @@ namespace BELLEVO.CRM.ConsentForm.Helper
                     retrieveAttributeResponse.AttributeMetadata; //Returns PicklistAttributeMetadata.
 
                 // Throws, and so returns null, if an option has no label in the user's language.
-                lstPairs = retrievedPicklistAttributeMetadata.OptionSet.Options.Select(o => new KeyValuePair<string, int?>(o.Label.UserLocalizedLabel.Label, o.Value)).ToList<KeyValuePair<string, int?>>();
+                lstPairs = retrievedPicklistAttributeMetadata.OptionSet.Options.Select(o => new KeyValuePair<string, int?>(o.Label.UserLocalizedLabel.Label, o.Value)).ToList();
 
                 if (optionsetFieldLogicalName == "dot_preferredlanguage")
                 {
                     // Preferred language is limited to the options with values 0 and 1, so the
                     // form offers only those two.
-                    lstPairs = lstPairs.Where(c => c.Value == 0 || c.Value == 1).ToList<KeyValuePair<string, int?>>();
+                    lstPairs = lstPairs.Where(c => c.Value == 0 || c.Value == 1).ToList();
                 }
 
             }
@@ -1443,7 +1443,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
         /// </summary>
         internal Guid? SavePurchaseReceipt (Entity note, PurchaseReceipt purchaseReceipt)
         {
-            Guid? createdReceiptId = new Guid?();
+            Guid? createdReceiptId = null;
             Entity aReceipt = new Entity("yc_purchasereceipt");
             // yc_name is set only when a receipt number exists, so a receipt without one has no
             // reference for the second duplicate check.
@@ -1473,7 +1473,7 @@ namespace BELLEVO.CRM.ConsentForm.Helper
             {
                 if (response.id != Guid.Empty)
                 {
-                    createdReceiptId = new Guid(response.id.ToString());
+                    createdReceiptId = response.id;
                 }
             }
 
