@@ -44,10 +44,10 @@ namespace BELLEVO.CRM.ConsentForm
                     List<KeyValuePair<string, int?>> languageOptions = DataCache.GetLanguages();
 
                     var signInModel = crmMgr.RetrieveSignInBody(Models.Constants.TokenUrl);
-                    string reservationsToken = Helper.BellevoHelper.RetrieveToken(DataCache.GetCRMConfiguration(), signInModel);
+                    string token = Helper.BellevoHelper.RetrieveToken(DataCache.GetCRMConfiguration(), signInModel);
 
-                    CommunicationPreferenceAPIVO commPrefs = BellevoHelper.GetCommunicationPreferences(mdmId, DataCache.GetCRMConfiguration(), reservationsToken);
-                    DataContract.GuestProfile guestProfile = BellevoHelper.GetGuestProfile(mdmId, DataCache.GetCRMConfiguration(), reservationsToken);
+                    CommunicationPreferenceAPIVO commPrefs = BellevoHelper.GetCommunicationPreferences(mdmId, DataCache.GetCRMConfiguration(), token);
+                    DataContract.GuestProfile guestProfile = BellevoHelper.GetGuestProfile(mdmId, DataCache.GetCRMConfiguration(), token);
                     DataContract.Contact contact = crmMgr.GetContactByMDMId(mdmId);
                     if (contact == null)
                     {
@@ -58,7 +58,7 @@ namespace BELLEVO.CRM.ConsentForm
                     if (!string.IsNullOrEmpty(channelTypesAllowed))
                     {
                         string[] channelTypesAllowedArray = channelTypesAllowed.Split(',');
-                        channelTypes = channelTypes.AsEnumerable().Where(item => channelTypesAllowedArray.Any(allowedChTyp => allowedChTyp.Equals(item.Key))).ToList();
+                        channelTypes = channelTypes.Where(item => channelTypesAllowedArray.Any(allowedChTyp => allowedChTyp.Equals(item.Key))).ToList();
                     }
 
                     List<DataContract.Property> propertiesList = DataCache.GetProperties();
@@ -113,7 +113,6 @@ namespace BELLEVO.CRM.ConsentForm
             HtmlGenericControl labelSlider;
             HtmlGenericControl headingsRow;
             CheckBox chksDisplay;
-            Label lblTitle;
             string strImgSource = null;
 
             HtmlGenericControl divHeader = new HtmlGenericControl("div");
@@ -262,7 +261,6 @@ namespace BELLEVO.CRM.ConsentForm
             string oldPark = string.Empty;
             string abbr = string.Empty;
             divRow = null;
-            string oldValue = string.Empty;
 
             propertiesList = propertiesList
                 .OrderByDescending(o => o.IsPark)
@@ -282,8 +280,6 @@ namespace BELLEVO.CRM.ConsentForm
                     divRow.Attributes.Add("class", "full-width-row park text-center");
                     divRow.Attributes.Add("id", "row_" + prop.PropertyName.RecordId);
 
-
-                    string parkId = prop.PropertyName.RecordId.ToString();
 
                     // Park Names
                     divColumn = new HtmlGenericControl("div");
@@ -325,7 +321,6 @@ namespace BELLEVO.CRM.ConsentForm
                     divColumn.Controls.Add(labelSlider);
 
                     labelSlider = new HtmlGenericControl("label");
-                    lblTitle = new Label();
                     labelSlider.Attributes.Add("class", "switch");
 
                     chksDisplay = new CheckBox();
@@ -539,7 +534,7 @@ namespace BELLEVO.CRM.ConsentForm
                         string propertyId = nextId.Substring(0, nextId.IndexOf("_"));
                         int channelType = Convert.ToInt32(nextId.Substring(nextId.IndexOf("_") + 1));
 
-                        CurrentCommPrefSelection.Rows.Add(new Object[] { propertyId, Convert.ToInt32(channelType), true });
+                        CurrentCommPrefSelection.Rows.Add(new Object[] { propertyId, channelType, true });
 
                         if (channelType == emailCH.Value && IsAnyCheckboxChecked == false)
                         {
@@ -565,7 +560,7 @@ namespace BELLEVO.CRM.ConsentForm
                     contact.preferredLanguage = Convert.ToInt32(Request.Form["selectLanguage"]);
 
                 var signInModel = crmMgr.RetrieveSignInBody(Models.Constants.TokenUrl);
-                string reservationsToken = Helper.BellevoHelper.RetrieveToken(DataCache.GetCRMConfiguration(), signInModel);
+                string token = Helper.BellevoHelper.RetrieveToken(DataCache.GetCRMConfiguration(), signInModel);
 
                 if (Session["CommunicationPreferences"] != null)
                 {
@@ -577,7 +572,7 @@ namespace BELLEVO.CRM.ConsentForm
 
                         foreach (CommunicationPreferencesVO comPref in comPrefs.communicationPreferencesVO)
                         {
-                            Helper.BellevoHelper.UpdateCommunicationPreferencesBELLEVO(mdmId, guestProfile.email, comPref, DataCache.GetCRMConfiguration(), reservationsToken);
+                            Helper.BellevoHelper.UpdateCommunicationPreferencesBELLEVO(mdmId, guestProfile.email, comPref, configuration, token);
                         }
                     }
                 }
@@ -585,18 +580,17 @@ namespace BELLEVO.CRM.ConsentForm
                 // Create new preferences for new options selected by Customer.
                 string[] propertiesArray = this.Request.Form["hdnProperties"].Split('|');
                 IEnumerable<DataRow> newRowsToProcess = CurrentCommPrefSelection.AsEnumerable()
-                        .Cast<DataRow>()
                         .Where(item => propertiesArray.Any(propertiesArrayItem => propertiesArrayItem.Equals(item["PropertyId"])));
 
-                if (newRowsToProcess.AsQueryable().Cast<DataRow>().Any())
+                if (newRowsToProcess.Any())
                 {
                     DataTable newRowsTable = newRowsToProcess.CopyToDataTable();
-                    CommunicationPreferenceApi newCommPrefs = crmMgr.CreateCommunicationPreferences(newRowsTable, (List<DataContract.CommunicationPreference>)Session["CommunicationPreferences"], (DataContract.Contact)Session["Contact"], propertiesList, "en", channelTypes);
+                    CommunicationPreferenceApi newCommPrefs = crmMgr.CreateCommunicationPreferences(newRowsTable, (List<DataContract.CommunicationPreference>)Session["CommunicationPreferences"], contact, propertiesList, "en", channelTypes);
 
                     if (newCommPrefs != null && newCommPrefs.communicationPreferencesIO != null)
                     {
                         Helper.Configuration configuration = DataCache.GetCRMConfiguration();
-                        Helper.BellevoHelper.CreateCommunicationPreferencesBELLEVO(mdmId, guestProfile.email, newCommPrefs, configuration, reservationsToken);
+                        Helper.BellevoHelper.CreateCommunicationPreferencesBELLEVO(mdmId, guestProfile.email, newCommPrefs, configuration, token);
                     }
                 }
 
