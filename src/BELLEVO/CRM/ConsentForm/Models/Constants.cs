@@ -158,8 +158,7 @@ namespace BELLEVO.CRM.ConsentForm.Models
         public static string CustomerMDMId = "yc_customermdmid";
         public static string Avatar = "yc_avatar";
         /// <summary>
-        /// The attribute name is spelt "curstomer" as in the target schema; correcting it here
-        /// would point to a field that the shown code gives no sign of.
+        /// The attribute name is spelt "curstomer" as in the target schema.
         /// </summary>
         public static string CustomerProfilePicHyperlink = "yc_curstomerprofilepichyperlink";
         public static string AlternatePhone = "yc_alternatephone";
